@@ -5,6 +5,9 @@ using System.Windows.Forms;
 
 namespace TortaNor
 {
+    /// <summary>The glyphs that ActionIcons.Render draws.</summary>
+    internal enum ActionGlyph { Search, Cancel, Help, Refresh, Copy }
+
     /// <summary>
     /// Draws action glyphs on a 24-unit grid and scales them to the button's DPI. The button owns
     /// each bitmap, which is replaced whenever its colour, enabled state, system colours or DPI
@@ -21,8 +24,12 @@ namespace TortaNor
             {
                 if (button.IsDisposed) return;
                 // The icon is 16 px at 96 DPI and 24 px at 144 DPI (16 * 144 / 96). Math.Max keeps
-                // it from going below 16 px.
+                // it from going below 16 px. Mono has no DeviceDpi: the icon keeps 96 DPI there.
+#if MONO
+                int size = 16;
+#else
                 int size = Math.Max(16, 16 * button.DeviceDpi / 96);
+#endif
                 Color color = button.Enabled
                     ? button.ForeColor
                     : Theme.HighContrast ? SystemColors.GrayText : Theme.Muted;
@@ -35,7 +42,9 @@ namespace TortaNor
             button.ForeColorChanged += refresh;
             button.EnabledChanged += refresh;
             button.SystemColorsChanged += refresh;
+#if !MONO
             button.DpiChangedAfterParent += refresh;
+#endif
             // Frees the last rendered image, because no further refresh will replace it.
             button.Disposed += delegate(object sender, EventArgs e)
             {

@@ -52,6 +52,12 @@ namespace TortaNor
                        .ThenBy(r => r.P.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
+        /// <summary>Unknown, unavailable or only indirectly usable programs (the "Klärungsbedarf" filter).</summary>
+        public static bool NeedsReview(Status s)
+        {
+            return s == Status.Unknown || s == Status.Keine || s == Status.Wine;
+        }
+
         public static Dictionary<Status, int> Counts(Snapshot s, AltList alt)
         {
             var c = new Dictionary<Status, int>();
