@@ -245,7 +245,7 @@ namespace TortaNor
             }
 
             // ---------------- Firmware: UEFI oder Legacy-BIOS, Secure Boot, TPM ----------------
-            bool uefi = false;
+            bool legacy = false;
             string fw = "nicht ermittelt";
             try
             {
@@ -255,7 +255,7 @@ namespace TortaNor
                     // GetFirmwareType reports 1 for legacy BIOS and 2 for UEFI; any other value
                     // stays "nicht ermittelt".
                     fw = (ft == 2) ? "UEFI" : ((ft == 1) ? "Legacy-BIOS" : "nicht ermittelt");
-                    uefi = (ft == 2);
+                    legacy = (ft == 1);
                 }
             }
             catch { }
@@ -263,10 +263,10 @@ namespace TortaNor
                 (bios != null && P(bios, "SMBIOSBIOSVersion").Length > 0 ? "Version " + P(bios, "SMBIOSBIOSVersion") : "")));
 
             string secure = RegStr(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled");
-            // A missing value is reported as not detectable on UEFI but as absent on legacy BIOS,
-            // where Secure Boot cannot exist.
+            // A missing value is reported as absent on legacy BIOS, where Secure Boot cannot exist,
+            // and as not detectable otherwise.
             snap.Devices.Add(new HwDevice("Secure Boot",
-                secure == "1" ? "aktiv" : (secure == "0" ? "nicht aktiv" : (uefi ? "nicht ermittelbar" : "nicht vorhanden (Legacy-BIOS)")), "", ""));
+                secure == "1" ? "aktiv" : (secure == "0" ? "nicht aktiv" : (legacy ? "nicht vorhanden (Legacy-BIOS)" : "nicht ermittelbar")), "", ""));
 
             // The PnP entry is tried first because Win32_Tpm usually needs administrator rights;
             // snap is not passed to the fallback so its expected failure adds no note.

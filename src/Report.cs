@@ -30,7 +30,7 @@ namespace TortaNor
 
     public static class Report
     {
-        public const string Version = "1.1.1";
+        public const string Version = App.Version;
 
         /// <summary>Systemangaben als Liste; sensible Werte werden ohne <paramref name="full"/> maskiert.</summary>
         public static List<Item> SystemItems(Snapshot s, bool full)
@@ -147,9 +147,6 @@ namespace TortaNor
             var sb = new StringBuilder();
             sb.Append("<!DOCTYPE html><html lang=\"de\"><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">");
             sb.Append("<title>Umstiegs-Check Bericht</title><style>");
-            // The stylesheet loads web fonts from Google Fonts, so opening the report online sends
-            // a request there; offline it falls back to the local fonts listed.
-            sb.Append("@import url('https://fonts.googleapis.com/css2?family=Syne:wght@700;800&family=DM+Mono:wght@400;500&display=swap');");
             sb.Append("body{font:15px/1.55 'DM Mono',Consolas,monospace;margin:0;padding:32px 16px;color:#f0f4ff;background:#050d1f;");
             sb.Append("background-image:radial-gradient(ellipse 80% 50% at 20% -10%,#0d1e3a 0%,transparent 55%),radial-gradient(ellipse 60% 40% at 90% 8%,#12294f 0%,transparent 50%),linear-gradient(175deg,#050d1f,#02080f)}");
             sb.Append(".wrap{max-width:980px;margin:0 auto}h1,h2{font-family:Syne,Segoe UI,sans-serif;letter-spacing:-.02em;color:#00d4ff}h1{font-size:1.6rem}h2{font-size:1.15rem;margin:1.6em 0 .6em}");
