@@ -255,8 +255,8 @@ namespace TortaNor
 
             Button escBtn = new Button();
             // The hidden button gives CancelButton a target, so Escape closes the form through the
-            // dialog-key path as well.
-            escBtn.Visible = false; escBtn.TabStop = false;
+            // dialog-key path as well. It is hidden by its size: an invisible button takes no click.
+            escBtn.Size = Size.Empty; escBtn.TabStop = false;
             escBtn.Click += delegate (object s, EventArgs e) { Close(); };
             this.CancelButton = escBtn;
 

@@ -38,7 +38,10 @@ namespace TortaNor
         public static Color Warning { get { return Pick("#ffa94d", SystemColors.WindowText); } }
         public static Color Danger { get { return Pick("#ff6b7a", SystemColors.WindowText); } }
 
-        /// <summary>Colours every control of the form so that each text stands legible on its background.</summary>
+        /// <summary>
+        /// Dark form with light text, which labels, check boxes and buttons take over unless they have
+        /// colours of their own; lists, trees and text boxes keep their own colours, so they are set too.
+        /// </summary>
         public static void Apply(Form form)
         {
             if (HighContrast) return;
@@ -55,12 +58,6 @@ namespace TortaNor
                 {
                     c.BackColor = Surface2;
                     c.ForeColor = Text;
-                }
-                else if (c is ButtonBase || c is Label)
-                {
-                    // Labels and buttons on a dark panel get light text unless they were given a
-                    // colour of their own.
-                    if (c.ForeColor.GetBrightness() < 0.4f) c.ForeColor = Text;
                 }
                 Apply(c.Controls);
             }
