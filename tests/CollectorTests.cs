@@ -63,6 +63,7 @@ namespace TortaNor.Tests
         [InlineData("Grafik", "Matrox G200eW", "", "Die Unterstützung hängt vom Modell ab.")]
         [InlineData("Fingerabdruck", "Goodix", "", "Die Unterstützung hängt vom Gerät ab. Das Projekt libfprint führt eine Liste unterstützter Fingerabdruckleser; suchen Sie nach dem Modellnamen oder der USB-ID.")]
         [InlineData("Secure Boot", "nicht aktiv", "", "Secure Boot ist nicht aktiv oder nicht ermittelbar.")]
+        [InlineData("Firmware", "UEFI", "", "UEFI: Der Start von einem Linux-USB-Stick")]
         [InlineData("Firmware", "nicht ermittelt", "", "Startmodus nicht ermittelt")]
         [InlineData("Firmware", "Legacy-BIOS", "", "Legacy-BIOS: Viele neuere")]
         [InlineData("Kamera", "Integrated Camera", "", "")]

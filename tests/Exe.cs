@@ -50,11 +50,17 @@ namespace TortaNor.Tests
             }
         }
 
+        /// <summary>Folders for one test run, removed when it ends.</summary>
+        static readonly string Temp = Path.Combine(Path.GetTempPath(), "tortanor-test-" + Guid.NewGuid().ToString("N"));
+
+        static Exe()
+        {
+            AppDomain.CurrentDomain.DomainUnload += delegate { if (Directory.Exists(Temp)) Directory.Delete(Temp, true); };
+        }
+
         public static string TempDir()
         {
-            string d = Path.Combine(Path.GetTempPath(), "tortanor-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
+            return Directory.CreateDirectory(Path.Combine(Temp, Guid.NewGuid().ToString("N"))).FullName;
         }
 
         public static void CopyDir(string from, string to)
