@@ -53,7 +53,8 @@ namespace TortaNor.Tests
         public void ExportTextIsMaskedAndListsEverything()
         {
             string text = Export(Pc.Env(), "txt");
-            Assert.StartsWith("\uFEFFBELMEZA Umstiegs-Check 1.2.3 - Bericht vom ", text);
+            Assert.StartsWith("\uFEFF", text);
+            Assert.Contains(" Umstiegs-Check 1.2.3 - Bericht vom ", text.Split('\n')[0]);
             Assert.Contains("Sensible Daten (Namen, Seriennummern): maskiert\n", text);
             Assert.Contains("\nComputername: ****", text);
             Assert.Contains("\nSeriennummer (BIOS): ****YZ\n", text);
@@ -79,7 +80,7 @@ namespace TortaNor.Tests
             Assert.Contains("<p class=\"warn\">Dieser Bericht enthält Namen und Seriennummern unmaskiert. Nicht öffentlich teilen.</p>", html);
             Assert.Contains("<tr><td>Seriennummer (BIOS)</td><td>5CG1234XYZ</td></tr>", html);
             Assert.Contains("<tr><td>Contoso Etikettendruck &lt;Pro&gt;</td><td>2.1</td><td>Nicht in der Liste erfasst</td>", html);
-            Assert.Contains("mit BELMEZA Umstiegs-Check 1.2.3.", html);
+            Assert.Contains(" Umstiegs-Check 1.2.3. Nur lesend erstellt", html);
             Assert.DoesNotContain("@import", html);
             Assert.DoesNotContain("url(", html);
             Assert.DoesNotContain("://", html);

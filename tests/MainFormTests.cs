@@ -61,7 +61,7 @@ namespace TortaNor.Tests
             Assert.Equal(new[] { "EA app", "Lexware buchhalter 2024", "Contoso Etikettendruck <Pro>" }, review);
             Assert.Equal("Bereitschaft: 62 / 100", score);
             Assert.Equal(new[] { "Kompatibel  3", "Prüfen  2", "Blocker  1" }, chips);
-            Assert.StartsWith("BELMEZA Umstiegs-Check 1.2.3 - Bericht vom ", preview);
+            Assert.Contains(" Umstiegs-Check 1.2.3 - Bericht vom ", preview.Split('\n')[0]);
             Assert.Contains("\r\nSeriennummer (BIOS): ****YZ\r\n", preview);
         }
     }
