@@ -96,10 +96,11 @@ namespace System.Management
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     all.Add(new ManagementObject(line.Substring(1, line.Length - 2).Trim()));
-                else if (line.IndexOf('=') > 0 && all.Count > 0)
-                    all[all.Count - 1].Properties[line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (eq > 0 && all.Count > 0)
+                    all[all.Count - 1].Properties[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 else
                     throw new FormatException("Die WMI-Beschreibung " + path + " enthält eine ungültige Zeile: " + line);
             }
