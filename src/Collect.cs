@@ -76,12 +76,15 @@ namespace TortaNor
             try
             {
                 string query = "SELECT * FROM " + cls + (where != null ? " WHERE " + where : "");
-                ManagementObjectSearcher s = new ManagementObjectSearcher(scope, query);
-                // A 15 second cap per query keeps one hanging WMI provider from stalling the whole
-                // collection.
-                s.Options.Timeout = TimeSpan.FromSeconds(15);
-                foreach (ManagementObject o in s.Get())
-                    list.Add(o);
+                using (ManagementObjectSearcher s = new ManagementObjectSearcher(scope, query))
+                {
+                    // A 15 second cap per query keeps one hanging WMI provider from stalling the whole
+                    // collection.
+                    s.Options.Timeout = TimeSpan.FromSeconds(15);
+                    using (ManagementObjectCollection found = s.Get())
+                        foreach (ManagementObject o in found)
+                            list.Add(o);
+                }
             }
             catch (Exception ex)
             {

@@ -84,9 +84,12 @@ namespace TortaNor
             try
             {
                 string q = "SELECT * FROM " + cls + (where != null ? " WHERE " + where : "");
-                var s = new ManagementObjectSearcher(scope, q);
-                s.Options.Timeout = TimeSpan.FromSeconds(15);
-                foreach (ManagementObject o in s.Get()) result.Add(o);
+                using (var s = new ManagementObjectSearcher(scope, q))
+                {
+                    s.Options.Timeout = TimeSpan.FromSeconds(15);
+                    using (var found = s.Get())
+                        foreach (ManagementObject o in found) result.Add(o);
+                }
             }
             catch (Exception ex)
             {

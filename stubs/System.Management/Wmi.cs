@@ -38,14 +38,15 @@ namespace System.Management
         public TimeSpan Timeout { get; set; }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly List<ManagementObject> items;
         internal ManagementObjectCollection(List<ManagementObject> items) { this.items = items; }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
+        public void Dispose() { }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         static readonly Regex Select = new Regex(@"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(.+?))?\s*$", RegexOptions.IgnoreCase);
         static readonly Regex Or = new Regex(@"\s+OR\s+(?=(?:[^']*'[^']*')*[^']*$)", RegexOptions.IgnoreCase);
@@ -56,6 +57,9 @@ namespace System.Management
         public ManagementObjectSearcher(string scope, string queryString) { query = queryString; }
 
         public EnumerationOptions Options { get; } = new EnumerationOptions();
+
+        /// <summary>A text file holds nothing to release.</summary>
+        public void Dispose() { }
 
         public ManagementObjectCollection Get()
         {
