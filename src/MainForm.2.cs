@@ -114,7 +114,7 @@ namespace TortaNor
             Setup(btnHtml, "Bericht exportieren ...", (s, e) => Save("html"));
             Setup(btnTxt, "Als Text speichern ...", (s, e) => Save("txt"));
             Setup(btnCopy, "Kopieren", (s, e) => CopyReport());
-            Setup(btnRefresh, "Erneut prüfen", (s, e) => Load_());
+            Setup(btnRefresh, "Erneut prüfen", (s, e) => RunCheck());
             sens.Text = "Sensible Daten anzeigen (Namen, Seriennummern)";
             sens.AutoSize = true; sens.Margin = new Padding(14, 8, 0, 0);
             sens.CheckedChanged += (s, e) => RefreshReport();
@@ -173,7 +173,7 @@ namespace TortaNor
             FormClosing += (s, e) => closing = true;
             // This Shown handler is registered after the theme handler, so the theme is applied
             // before any warning box appears and before collection starts.
-            Shown += (s, e) => { if (warn != null) MessageBox.Show(this, warn, "Hinweis", MessageBoxButtons.OK, MessageBoxIcon.Information); Load_(); };
+            Shown += (s, e) => { if (warn != null) MessageBox.Show(this, warn, "Hinweis", MessageBoxButtons.OK, MessageBoxIcon.Information); RunCheck(); };
             RefreshReport();
             UpdateDashboard();
         }
@@ -275,7 +275,7 @@ namespace TortaNor
             b.Click += click;
         }
 
-        private void Load_()
+        private void RunCheck()
         {
             // A running collection blocks a second start. The flag is cleared only on a read error
             // here or when the folder measurement finishes in StartFolders.

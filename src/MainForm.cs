@@ -48,7 +48,7 @@ namespace TortaNor
             this.KeyPreview = true;
             this.KeyDown += delegate (object s, KeyEventArgs e) {
                 if (e.KeyCode == Keys.Escape) { this.Close(); e.Handled = true; }
-                else if (e.KeyCode == Keys.F5) { Load_(); e.Handled = true; e.SuppressKeyPress = true; }
+                else if (e.KeyCode == Keys.F5) { RunCheck(); e.Handled = true; e.SuppressKeyPress = true; }
                 else if (e.Control && e.KeyCode == Keys.S) { Save("html"); e.Handled = true; }
             };
             string warn;
@@ -169,7 +169,7 @@ namespace TortaNor
             Setup(btnHtml, "HTML speichern …", delegate (object s, EventArgs e) { Save("html"); });
             Setup(btnTxt, "Text speichern …", delegate (object s, EventArgs e) { Save("txt"); });
             Setup(btnCopy, "Kopieren", delegate (object s, EventArgs e) { CopyReport(); });
-            Setup(btnRefresh, "Erneut prüfen", delegate (object s, EventArgs e) { Load_(); });
+            Setup(btnRefresh, "Erneut prüfen", delegate (object s, EventArgs e) { RunCheck(); });
             sens.Text = "Private Daten";
             sens.AccessibleDescription = "Namen und Seriennummern im Bericht anzeigen";
             sens.AutoSize = true;
@@ -289,7 +289,7 @@ namespace TortaNor
                 // message box has a shown owner. Collection starts only after that.
                 if (warn != null)
                     MessageBox.Show(this, warn, "Hinweis", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                Load_();
+                RunCheck();
             };
             RefreshReport();
             UpdateDashboard();
@@ -471,7 +471,7 @@ namespace TortaNor
             b.Click += click;
         }
 
-        void Load_()
+        void RunCheck()
         {
             // This guard lets only one check run at a time, whether it was started by F5, the
             // refresh button or Shown. The flag stays true until StartFolders finishes, so no new
@@ -534,7 +534,7 @@ namespace TortaNor
                 if (closing) return;
                 this.BeginInvoke((Action)delegate {
                     // snap still belongs to the run that started this measurement, because the
-                    // collecting guard blocks any new Load_ until the code below clears it.
+                    // collecting guard blocks any new RunCheck until the code below clears it.
                     snap.Folders = tmp.Folders;
                     snap.FoldersDone = tmp.FoldersDone;
                     FillFolders();
