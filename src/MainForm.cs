@@ -100,16 +100,16 @@ namespace TortaNor
             scoreBar.Dock = DockStyle.Top; scoreBar.Height = 12;
             scoreBar.Margin = new Padding(14, 2, 14, 2);
             scoreBar.Paint += this.PaintScore;
-            FlowLayoutPanel b = new FlowLayoutPanel();
-            b.Dock = DockStyle.Fill; b.WrapContents = false;
-            b.Padding = new Padding(14, 6, 0, 0);
-            b.BackColor = Color.Transparent;
+            FlowLayoutPanel chips = new FlowLayoutPanel();
+            chips.Dock = DockStyle.Fill; chips.WrapContents = false;
+            chips.Padding = new Padding(14, 6, 0, 0);
+            chips.BackColor = Color.Transparent;
             StyleChip(chipOk); StyleChip(chipWarn); StyleChip(chipBlock);
-            b.Controls.AddRange(new Control[] { chipOk, chipWarn, chipBlock });
+            chips.Controls.AddRange(new Control[] { chipOk, chipWarn, chipBlock });
             // WinForms docks the controls added last first. Adding the Fill panel before the two
             // Top controls puts the score label above the bar and gives the chips the space left
             // over. The same order is used for the tab contents and the status bar below.
-            dash.Controls.Add(b);
+            dash.Controls.Add(chips);
             dash.Controls.Add(scoreBar);
             dash.Controls.Add(lblScore);
 
@@ -120,9 +120,9 @@ namespace TortaNor
             tabs.SizeMode = TabSizeMode.Fixed;
             tabs.ItemSize = new Size(140, 32);
 
-            TabPage p1 = new TabPage("Hardware"); TabPage p2 = new TabPage("Programme");
-            TabPage p3 = new TabPage("Daten"); TabPage p4 = new TabPage("Bericht");
-            TabPage[] pages = new TabPage[] { p1, p2, p3, p4 };
+            TabPage hardwarePage = new TabPage("Hardware"); TabPage programsPage = new TabPage("Programme");
+            TabPage dataPage = new TabPage("Daten"); TabPage reportPage = new TabPage("Bericht");
+            TabPage[] pages = new TabPage[] { hardwarePage, programsPage, dataPage, reportPage };
 
             hw.Dock = DockStyle.Fill;
             hw.BackColor = Theme.Surface2; hw.ForeColor = Theme.Text;
@@ -130,7 +130,7 @@ namespace TortaNor
             hw.ShowNodeToolTips = true;
             hw.BorderStyle = BorderStyle.FixedSingle;
             hw.AccessibleName = "Erkannte Hardware";
-            p1.Controls.Add(hw);
+            hardwarePage.Controls.Add(hw);
 
             Panel filterPanel = new Panel();
             filterPanel.Dock = DockStyle.Top; filterPanel.Height = 64;
@@ -151,7 +151,7 @@ namespace TortaNor
 
             SetupList(prog, "Programm;Version;Einordnung;Alternativen;Hinweis", new int[] { 300, 90, 210, 300, 330 });
             prog.AccessibleName = "Installierte Programme";
-            p2.Controls.Add(prog); p2.Controls.Add(filterPanel);
+            programsPage.Controls.Add(prog); programsPage.Controls.Add(filterPanel);
 
             dataInfo.Dock = DockStyle.Top; dataInfo.Height = 30;
             dataInfo.Padding = new Padding(6, 8, 0, 0);
@@ -159,7 +159,7 @@ namespace TortaNor
             dataInfo.Text = "Größen werden berechnet, sobald die Hardware gelesen ist ...";
             SetupList(data, "Ordner;Größe;Dateien;Nur in der Cloud;Hinweis", new int[] { 140, 120, 90, 230, 400 });
             data.AccessibleName = "Ordnergrößen";
-            p3.Controls.Add(data); p3.Controls.Add(dataInfo);
+            dataPage.Controls.Add(data); dataPage.Controls.Add(dataInfo);
 
             Panel reportButtons = new Panel();
             reportButtons.Dock = DockStyle.Bottom; reportButtons.Height = 56;
@@ -180,7 +180,7 @@ namespace TortaNor
             preview.Dock = DockStyle.Fill;
             preview.Multiline = true; preview.ScrollBars = ScrollBars.Both; preview.WordWrap = false;
             preview.AccessibleName = "Berichtsvorschau";
-            p4.Controls.Add(preview); p4.Controls.Add(reportButtons);
+            reportPage.Controls.Add(preview); reportPage.Controls.Add(reportButtons);
 
             Panel statusBar = new Panel();
             statusBar.Dock = DockStyle.Fill;
