@@ -36,7 +36,7 @@ namespace TortaNor
 
         public MainForm()
         {
-            Text = "Umstiegs-Check 1.2.3";
+            Text = "Umstiegs-Check " + App.Version;
             Font = Theme.Body;
             AutoScaleMode = AutoScaleMode.Font;
             MinimumSize = new Size(880, 560);
@@ -240,7 +240,7 @@ namespace TortaNor
             root.Controls.Add(tabArea, 0, 2);
 
             Label foot = new Label();
-            foot.Text = "Umstiegs-Check 1.2.3  ·  RaldaZo-Ware  ·  nur lesend";
+            foot.Text = "Umstiegs-Check " + App.Version + "  ·  RaldaZo-Ware  ·  nur lesend";
             foot.Dock = DockStyle.Fill; foot.ForeColor = Theme.Muted;
             foot.Font = Theme.KpiLabel;
             foot.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;

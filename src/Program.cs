@@ -40,7 +40,7 @@ namespace TortaNor
             if (first == "--help" || first == "-h" || first == "-?" || first == "/?")
             {
                 Out(
-"TortaNor 1.2.3 - Windows-Rechner vor einem Linux-Umstieg lesend prüfen\r\n" +
+"TortaNor " + App.Version + " - Windows-Rechner vor einem Linux-Umstieg lesend prüfen\r\n" +
 "\r\n" +
 "Aufruf:\r\n" +
 "  TortaNor.exe                                  Oberfläche starten\r\n" +
@@ -58,7 +58,7 @@ namespace TortaNor
             }
             if (first == "--version")
             {
-                Out("TortaNor 1.2.3");
+                Out("TortaNor " + App.Version);
                 return 0;
             }
 
@@ -138,7 +138,7 @@ namespace TortaNor
             }
 
             // An unknown option repeats the help text and ends with the usage error code.
-            Out("Unbekannte Option: " + args[0] + "\n\n" + "TortaNor 1.2.3 - Windows-Rechner vor einem Linux-Umstieg lesend prüfen\r\n" +
+            Out("Unbekannte Option: " + args[0] + "\n\n" + "TortaNor " + App.Version + " - Windows-Rechner vor einem Linux-Umstieg lesend prüfen\r\n" +
                     "\r\n" +
                     "Aufruf:\r\n" +
                     "  TortaNor.exe                                  Oberfläche starten\r\n" +
