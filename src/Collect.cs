@@ -141,8 +141,6 @@ namespace TortaNor
         public static Snapshot Collect()
         {
             Snapshot snap = new Snapshot();
-            // The result is discarded; the call has no effect on the output.
-            CultureInfo.GetCultureInfo("de-DE");
 
             // ---------------- Betriebssystem ----------------
             ManagementObject os = Q(snap, "Win32_OperatingSystem").FirstOrDefault();

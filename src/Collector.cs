@@ -163,7 +163,6 @@ namespace TortaNor
         {
             var snap = new Snapshot();
 
-            CultureInfo.GetCultureInfo("de-DE");
             ManagementObject os = Q(snap, "Win32_OperatingSystem").FirstOrDefault();
             ManagementObject cs = Q(snap, "Win32_ComputerSystem").FirstOrDefault();
             ManagementObject bios = Q(snap, "Win32_BIOS").FirstOrDefault();
